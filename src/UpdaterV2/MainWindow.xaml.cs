@@ -41,6 +41,7 @@ namespace Updater {
             if (errorSent == false) {
                 errorSent = true;
                 string errorTextFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\YouTubeTalmeZo\\DebugLog.txt";
+                Directory.CreateDirectory(Path.GetDirectoryName(errorTextFile));
                 File.AppendAllText(errorTextFile, "\n----------------------------------------------------------------\n");
                 File.AppendAllText(errorTextFile, " @Message: " + e.Message + "\n");
                 File.AppendAllText(errorTextFile, " @StackTrace: " + e.StackTrace + "\n");
@@ -51,13 +52,15 @@ namespace Updater {
                     File.AppendAllText(errorTextFile, " @Inner Data: " + e.InnerException.Data.ToString() + "\n");
                 }
 
-                WebClient wc = new WebClient();
-                wc.Headers.Add("Content-Type", "binary/octet-stream");
-                byte[] result = wc.UploadFile("http://reports.vendor-services.example/UpdaterCrash.php?version=3", "POST", errorTextFile);
+                try {
+                    WebClient wc = new WebClient();
+                    wc.Headers.Add("Content-Type", "binary/octet-stream");
+                    byte[] result = wc.UploadFile("http://reports.vendor-services.example/UpdaterCrash.php?version=3", "POST", errorTextFile);
 
-                String s = System.Text.Encoding.UTF8.GetString(result, 0, result.Length);
+                    String s = System.Text.Encoding.UTF8.GetString(result, 0, result.Length);
 
-                File.Delete(errorTextFile);
+                    File.Delete(errorTextFile);
+                } catch (WebException) { }
             }
         }
 
@@ -157,6 +160,7 @@ namespace Updater {
             try {
                 fileStream = new FileStream(zipfile, FileMode.Create);
             } catch {
+                response.Close();
                 return false;
             }
 
@@ -169,13 +173,12 @@ namespace Updater {
                     this.TryInvoke(new ProgressChangedDelegate(UpdateProgress), (100.0 * metatotal / fileSize));
                 }
             } catch (WebException e) {
+                return false;
+            } finally {
                 response.Close();
                 fileStream.Close();
-                return false;
             }
-            response.Close();
-            fileStream.Close();
-            return true;
+            return fileSize < 0 || metatotal == fileSize;
         }
 
         /// <summary>
