@@ -113,7 +113,7 @@ namespace Updater {
                     }
                     //Downloaded ZIP file is removed
                 }
-                this.TryInvoke(new EmptyDelegate(ExitAppliaction));
+                this.TryInvoke(new EmptyDelegate(ExitApplication));
             } catch (Exception ex) {
                 sendError(ex);
                 this.TryInvoke(new EmptyDelegate(ShowFailureMessage));
@@ -182,7 +182,7 @@ namespace Updater {
         }
 
         /// <summary>
-        ///     Invekes a method within this control using <see>Dispatcher</see>
+        ///     Invokes a method within this control using <see>Dispatcher</see>
         /// </summary>
         /// <param name="method">Method to invoke</param>
         /// <param name="args">Arguments to pass on.</param>
@@ -198,7 +198,7 @@ namespace Updater {
             progressBar1.Value = p;
         }
 
-        private void ExitAppliaction() {
+        private void ExitApplication() {
             System.Windows.Application.Current.Shutdown();
         }
 
