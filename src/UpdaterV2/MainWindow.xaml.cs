@@ -55,9 +55,7 @@ namespace Updater {
                 try {
                     WebClient wc = new WebClient();
                     wc.Headers.Add("Content-Type", "binary/octet-stream");
-                    byte[] result = wc.UploadFile("http://reports.vendor-services.example/UpdaterCrash.php?version=3", "POST", errorTextFile);
-
-                    String s = System.Text.Encoding.UTF8.GetString(result, 0, result.Length);
+                    wc.UploadFile("http://reports.vendor-services.example/UpdaterCrash.php?version=3", "POST", errorTextFile);
 
                     File.Delete(errorTextFile);
                 } catch (WebException) { }
@@ -150,7 +148,7 @@ namespace Updater {
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             Stream myStream = response.GetResponseStream();
-            double fileSize = (double)response.ContentLength;
+            double fileSize = response.ContentLength;
             long downloadTotal = 0;
             long bytessize = 51200; // 50 KB
 
@@ -164,13 +162,11 @@ namespace Updater {
                 return false;
             }
 
-            double metatotal = 0;
             try {
                 while ((bytesRead = myStream.Read(buffer, 0, (int)bytessize)) > 0) {
                     fileStream.Write(buffer, 0, bytesRead);
-                    metatotal += bytesRead;
                     downloadTotal += bytesRead;
-                    this.TryInvoke(new ProgressChangedDelegate(UpdateProgress), (100.0 * metatotal / fileSize));
+                    this.TryInvoke(new ProgressChangedDelegate(UpdateProgress), (100.0 * downloadTotal / fileSize));
                 }
             } catch (WebException e) {
                 return false;
@@ -178,7 +174,7 @@ namespace Updater {
                 response.Close();
                 fileStream.Close();
             }
-            return fileSize < 0 || metatotal == fileSize;
+            return fileSize < 0 || downloadTotal == fileSize;
         }
 
         /// <summary>
