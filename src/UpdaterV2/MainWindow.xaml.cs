@@ -78,7 +78,7 @@ namespace Updater {
                         try {
                             p.Kill();
                             p.WaitForExit();
-                        }catch (InvalidOperationException ex) { }
+                        }catch (InvalidOperationException) { }
                     }
 
                     ZipFile zip = new ZipFile(zipfile);
@@ -168,7 +168,7 @@ namespace Updater {
                     downloadTotal += bytesRead;
                     this.TryInvoke(new ProgressChangedDelegate(UpdateProgress), (100.0 * downloadTotal / fileSize));
                 }
-            } catch (WebException e) {
+            } catch (WebException) {
                 return false;
             } finally {
                 response.Close();
@@ -185,7 +185,7 @@ namespace Updater {
         public object TryInvoke(Delegate method, params object[] args) {
             try {
                 return Dispatcher.BeginInvoke(method, args);
-            } catch(InvalidOperationException e) {
+            } catch(InvalidOperationException) {
                 return null;
             }
         }
